@@ -17,8 +17,6 @@ namespace Moonmail2.Example {
         static readonly string[] MainItems = { "Duel", "Online", "Crew", "Settings" };
 
         public readonly PlayerLoop Loop = new PlayerLoop();
-        public readonly GameObject Scene = new GameObject("MM2 duel");
-        public readonly Camera Arena = new Camera { name = "Arena camera" };
         public readonly MM2Menu Menu;
         public readonly MM2Duel Duel;
         public readonly MM2DragLaunch Drag;
@@ -42,15 +40,17 @@ namespace Moonmail2.Example {
             // A launch starts with one remote.
             foreach (var pad in new List<Gamepad>(Gamepad.all)) InputSystem.RemoveDevice(pad);
             Pad = InputSystem.AddDevice<Gamepad>();
-            Menu = Scene.AddComponent<MM2Menu>();
-            Duel = Scene.AddComponent<MM2Duel>();
-            Drag = Scene.AddComponent<MM2DragLaunch>();
-            Meter = Scene.AddComponent<MM2PowerMeter>();
-            if (MM2RemoteDriver.PlatformSupported) Driver = Scene.AddComponent<MM2RemoteDriver>();
-            Duel.arenaCamera = Arena;
+            var scene = new GameObject("MM2 duel");
+            var arena = new Camera { name = "Arena camera" };
+            Menu = scene.AddComponent<MM2Menu>();
+            Duel = scene.AddComponent<MM2Duel>();
+            Drag = scene.AddComponent<MM2DragLaunch>();
+            Meter = scene.AddComponent<MM2PowerMeter>();
+            if (MM2RemoteDriver.PlatformSupported) Driver = scene.AddComponent<MM2RemoteDriver>();
+            Duel.arenaCamera = arena;
             Duel.background = new Material { name = "MM2 background" };
-            Loop.Objects.Add(Scene);
-            Loop.Cameras.Add(Arena);
+            Loop.Objects.Add(scene);
+            Loop.Cameras.Add(arena);
         }
 
         /// <summary>

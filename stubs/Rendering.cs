@@ -27,7 +27,7 @@ namespace UnityEngine.Rendering {
 }
 
 namespace UnityEngine.Rendering.Universal {
-    public enum UpscalingFilterSelection { Auto, Linear, Point }
+    public enum UpscalingFilterSelection { Auto }
 
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset {
         public float renderScale { get; set; } = 1f;

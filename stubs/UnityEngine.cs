@@ -180,12 +180,11 @@ namespace UnityEngine {
 
         public static TouchScreenKeyboard Open(string text) { return shown = new TouchScreenKeyboard { text = text }; }
 
-        public static bool Type(string text) {
-            if (shown == null) return false;
+        public static void Type(string text) {
+            if (shown == null) return;
             shown.text = text;
             shown.status = Status.Done;
             shown = null;
-            return true;
         }
     }
 }

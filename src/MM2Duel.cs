@@ -69,7 +69,7 @@ namespace Moonmail2 {
         }
 
         // Right is positive.
-        public void MoveScreen(float distance) {
+        public void MoveActive(float distance) {
             if (CanAct) x[ActivePlayer] += distance;
         }
 

@@ -32,7 +32,7 @@ namespace Moonmail2 {
             public float AimDegrees { get { return d.AimDegrees; } }
             public float Power { get { return d.Power; } }
             public void SetAim(float degrees, float power) { d.SetAim(degrees, power); }
-            public void MoveActive(float distance) { d.MoveScreen(distance); }
+            public void MoveActive(float distance) { d.MoveActive(distance); }
             public bool Fire() { return d.Fire(); }
             public MM2Duel.AimSnapshot CaptureAim() { return d.CaptureAim(); }
             public void RestoreAim(MM2Duel.AimSnapshot aim) { d.RestoreAim(aim); }

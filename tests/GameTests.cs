@@ -258,7 +258,7 @@ namespace Moonmail2.Tests {
             // In flight nothing the active unit does counts.
             float x = duel.Position;
             duel.SetAim(45f, 50f);
-            duel.MoveScreen(3f);
+            duel.MoveActive(3f);
             Assert.Equal(10f, duel.AimDegrees);
             Assert.Equal(x, duel.Position);
             Assert.False(duel.Fire());

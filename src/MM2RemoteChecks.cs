@@ -108,7 +108,7 @@ namespace Moonmail2 {
             public void Rematch() { rematches++; }
         }
 
-        // A simulated remote attention over a fake duel.
+        // A simulated remote over a fake duel.
         sealed class Rig {
             public readonly FakeDuel duel = new FakeDuel();
             public readonly MM2RemoteInput input = new MM2RemoteInput();

@@ -142,7 +142,7 @@ namespace Moonmail2.Example {
                 Show("unit", "match " + Duel.MatchId + " turn " + Duel.TurnNumber + " player " + Duel.ActivePlayer
                     + " angle " + Duel.AimDegrees.ToString("0") + " power " + (charging ? "charging" : Duel.Power.ToString("0"))
                     + " at " + Duel.Position.ToString("0"));
-                Show("finished", Duel.IsFinished ? "player " + Duel.Winner + " wins" : "no");
+                Show("finished", Duel.IsFinished ? "player " + Duel.ActivePlayer + " wins" : "no");
                 Show("link", Duel.NetworkEndReason.Length > 0 ? "ended: " + Duel.NetworkEndReason : "up");
             }
             Show("meter", Meter.Shown.Mode + (Meter.Shown.Live ? " " + Meter.Shown.Caption : ""));

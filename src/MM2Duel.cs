@@ -30,7 +30,6 @@ namespace Moonmail2 {
         // Set by the online link when it ends; a new match clears it.
         public string NetworkEndReason { get; set; } = "";
         public bool IsFinished { get; private set; }
-        public int Winner { get; private set; }
         public int MatchId { get; private set; }
         public int TurnNumber { get; private set; }
         public int ActivePlayer { get; private set; }
@@ -106,10 +105,8 @@ namespace Moonmail2 {
             Debug.Log("MM2_DUEL shot player=" + ActivePlayer + " angle=" + AimDegrees.ToString("0")
                 + " power=" + Power.ToString("0") + " " + (IsFinished ? "hit" : miss > 0f ? "long" : "short")
                 + " by " + Mathf.Abs(miss).ToString("0.0"));
-            if (IsFinished) {
-                Winner = ActivePlayer;
-                return;
-            }
+            // A hit leaves the turn with the winner.
+            if (IsFinished) return;
             TurnNumber++;
             ActivePlayer = 1 - ActivePlayer;
         }

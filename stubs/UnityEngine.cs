@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine {
     public enum RuntimePlatform { OSXPlayer, tvOS }
-    public enum FullScreenMode { FullScreenWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow }
 
     public class Object {
         public string name { get; set; }

@@ -110,7 +110,7 @@ namespace Moonmail2.Tests {
             // A full charge at 45 degrees carries the first arena's distance.
             var game = Play("hold select", "wait 0.2", "hold select 2", "wait 3");
             Assert.True(game.Duel.IsFinished);
-            Assert.Equal(0, game.Duel.Winner);
+            Assert.Equal(0, game.Duel.ActivePlayer);
             int match = game.Duel.MatchId;
             game.Command("hold select");
             Assert.Equal(match, game.Duel.MatchId);
